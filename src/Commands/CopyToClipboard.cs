@@ -91,6 +91,7 @@ namespace DalneNex.Connect.Revit.Zalvevel.Commands
                             {
                                 System.Windows.Clipboard.SetText(dataFromElement.SpecificationDetails);
                                 System.Windows.MessageBox.Show("Details copied to clipboard.", "Copy to clipboard", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                successfulOperation = true;
                             }
                         }
                     }

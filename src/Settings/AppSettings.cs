@@ -144,6 +144,15 @@ namespace DalneNex.Connect.Revit.Zalvevel.Settings
             RevitSettings.Buttons.ApplyOnlyDataChanges(featureInfos);
         }
 
+        public void ApplyFeatureInfosToButtons(List<ConnectFeatureInfo> featureInfos)
+        {
+            // Each command takes the feature info whose Key matches its own; the others keep theirs.
+            Insert.FeatureInfo = featureInfos.Find(fi => fi.Key == Insert.FeatureInfo.Key) ?? Insert.FeatureInfo;
+            CopyToClipboard.FeatureInfo = featureInfos.Find(fi => fi.Key == CopyToClipboard.FeatureInfo.Key) ?? CopyToClipboard.FeatureInfo;
+
+            ApplyFeatureInfosToButtons();
+        }
+
         #endregion
     }
 }
