@@ -104,6 +104,7 @@ public class JobTests
     {
         doc.Application.VersionNumber = "2099";
         AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("BelviLix.Revit2099"), AssemblyBuilderAccess.Run);
+        Assert.True(MCCRevitUtils.IsBelviLixLoaded("2099") && !MCCRevitUtils.IsBelviLixLoaded("2024"));
         Start("ZalvevelMCSTInsert");
         Assert.Equal(Result.Succeeded, Run(new Insert(), "ZV-WB-600\n"));
         Assert.Equal("Zalvevel", Data("Zalvevel"));

@@ -279,7 +279,7 @@ namespace DalneNex.Connect.Revit.Commands
             Trace.WriteLine($"{AppName}: type {args.FamilySymbol.Name} created");
 
         protected virtual void ProductToRevitOnInstanceCreated(object sender, InstanceCreatedEventArgs args) =>
-            Trace.WriteLine($"{AppName}: instance {args.FamilyInstance.Id} created");
+            Trace.WriteLine($"{AppName}: instance {args.FamilyInstance.Id.IntegerValue} created");
 
         protected void InvokeOnFeatureCreated() => FeatureCreated?.Invoke(this, EventArgs.Empty);
 
