@@ -76,21 +76,21 @@ namespace DalneNex.Connect.Revit.Zalvevel.Commands
                     // Does nothing unless parameters[0] is the ExternalCommandData.
                     if (parameters[0] is ExternalCommandData commandData)
                     {
-                        var com = BelviLixMgr.SelectFamilyInstance(commandData.Application.ActiveUIDocument, new PlumpingFixtureFilter(), "Select the product from the project to copy the data from:");
+                        var fixture = BelviLixMgr.SelectFamilyInstance(commandData.Application.ActiveUIDocument, new PlumpingFixtureFilter(), "Select the product from the project to copy the data from:");
 
                         // Only types tagged with this manufacturer's name are read. Other fixtures
                         // are ignored without a message.
-                        if (MCCRevitUtils.GetDataFromElement(com.Symbol, MCCApp.AllSettings.ElementKeyManufacturerName) == MCCApp.AllSettings.ManufacturerName)
+                        if (MCCRevitUtils.GetDataFromElement(fixture.Symbol, MCCApp.AllSettings.ElementKeyManufacturerName) == MCCApp.AllSettings.ManufacturerName)
                         {
                             // Assumes ElementKey holds CustomData JSON. Unreadable or missing data
                             // ends in the generic catch below.
-                            var dataFromElement = JSonSerializeUtils.DeserializeObject<CustomData>(MCCRevitUtils.GetDataFromElement(com.Symbol, MCCApp.AllSettings.ElementKey));
+                            var dataFromElement = JSonSerializeUtils.DeserializeObject<CustomData>(MCCRevitUtils.GetDataFromElement(fixture.Symbol, MCCApp.AllSettings.ElementKey));
                             // When details are empty, the clipboard is left unchanged and no
                             // message is shown.
                             if (!string.IsNullOrEmpty(dataFromElement.SpecificationDetails))
                             {
-                                System.Windows.Clipboard.SetText(dataFromElement.SpecificationDetails);
-                                System.Windows.MessageBox.Show("Details copied to clipboard.", "Copy to clipboard", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                Clipboard.SetText(dataFromElement.SpecificationDetails);
+                                MessageBox.Show("Details copied to clipboard.", "Copy to clipboard", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 successfulOperation = true;
                             }
                         }
