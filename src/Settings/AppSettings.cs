@@ -42,7 +42,7 @@ namespace DalneNex.Connect.Revit.Zalvevel.Settings
         {
             // parameters[0] must be the UIControlledApplication. An empty array throws, and
             // another type passes null.
-            InitializeAppSettings((parameters[0] as UIControlledApplication), checkForUpdates);
+            InitializeAppSettings(parameters[0] as UIControlledApplication, checkForUpdates);
         }
 
         public void InitializeAppSettings(UIControlledApplication application, bool checkForUpdates)
